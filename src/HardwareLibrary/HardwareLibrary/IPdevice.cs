@@ -1,0 +1,16 @@
+using CipDevice.Interface;
+using CipDevice.Interface.Utils;
+using System.Net.NetworkInformation;
+
+namespace HardwareLibrary
+{
+    public sealed class SnDevice : IsnDevice
+    {
+        public string IP { get; set; }
+        public string SubNet { get; set; }
+        public string Gateway { get; set; }
+        public string DNS { get; set; }
+
+        public string SerialNumber { get; set; }
+    }
+}

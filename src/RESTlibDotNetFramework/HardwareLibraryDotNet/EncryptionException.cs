@@ -1,0 +1,10 @@
+using System;
+
+namespace HardwareLibrary
+{
+    public class EncryptionException : Exception
+    {
+        public EncryptionException(String message) 
+            : base(message) { }
+    }
+}
