@@ -42,7 +42,7 @@ namespace HardwareLibrary
                                                     {
                                                         Name = "EIServer",
                                                         AppendToFile = true,
-                                                        File = string.Format("{0}\\{1}Cip{2}Ei.log", _path, DateTime.Now.ToString(DateTime.Now.ToString("yyyy-M-dd")), _mySessionId)
+                                                        File = string.Format("{0}{1}Cip{2}Ei.log", _path, DateTime.Now.ToString(DateTime.Now.ToString("yyyy-M-dd")), _mySessionId)
                                                     };
 
             roller.Layout = patternLayout;
@@ -61,7 +61,7 @@ namespace HardwareLibrary
 
         public static string GetLogPath()
         {
-            return string.Format("{0}\\GalriNex\\EIServer", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GalriNex", "EIServer");
         }
 
         public Log()

@@ -6,7 +6,7 @@ using System.Net;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
-using BritetecDevice.Interface;
+using CipDevice.Interface;
 using Messaging;
 using Messaging.Messages;
 using ServiceStack;

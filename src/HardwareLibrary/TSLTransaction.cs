@@ -60,7 +60,7 @@ namespace HardwareLibrary
 
     public class TransactionDetailResult : HttpResult
     {
-        public BritetecDevice.Interface.TransactionDetails Result { get; set; }
+        public CipDevice.Interface.TransactionDetails Result { get; set; }
     }
 
     public class TransactionTokenInfo : TransactionTokenRequest

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.IO.Compression;
 using Britetec.Utilities;
-using BritetecDevice.Interface;
-using BritetecUpdater;
+using CipDevice.Interface;
+using cipupdater;
 using Messaging;
 using Messaging.Messages;
 

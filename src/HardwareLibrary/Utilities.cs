@@ -8,10 +8,8 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using BritetecDevice.Interface;
-using BritetecDevice.Interface.HID;
-using BritetecDevice.Interface.VisionEft;
-using BritetecEiServerWpf.Interfaces;
+using CipDevice.Interface;
+using CipEiServerWpf.Interfaces;
 using IOC;
 using Messaging;
 using Messaging.Messages;
@@ -117,7 +115,7 @@ namespace HardwareLibrary
                 {
                     using (ThreadScopedLifestyle.BeginScope(Kernel.Container))
                     {
-                        var britetecScreen = Kernel.Container.GetInstance<IBritetecScreen>();
+                        var britetecScreen = Kernel.Container.GetInstance<ICipScreen>();
                         MessageBus.Send(new SignatureCaptured
                         {
                             Signature = signature

@@ -1,5 +1,5 @@
 using System;
-using BritetecDevice.Interface;
+using CipDevice.Interface;
 using HardwareLibrary.Interfaces;
 using HardwareLibrary.net.cloudapp.melletro;
 using Messaging;

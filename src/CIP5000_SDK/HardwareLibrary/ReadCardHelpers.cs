@@ -1,5 +1,3 @@
-using CIPHIDLibrary;
-using HardwareLibrary.MagneSafe;
 
 namespace HardwareLibrary
 {

@@ -3,7 +3,6 @@ using CipDevice.Interface.DTO;
 using Messaging;
 using Messaging.Messages;
 using ServiceStack;
-using Cip.Utilities.Helpers;
 using System;
 using System.IO;
 using System.Net;

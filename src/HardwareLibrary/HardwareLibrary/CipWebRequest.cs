@@ -6,7 +6,6 @@ using System.Net.NetworkInformation;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using SecureBlackbox.SSLClient;
 using System.Threading;
 
 namespace HardwareLibrary

@@ -1,5 +1,4 @@
 using CipDevice.Interface;
-using CipDevice.Interface.Utils;
 using System.Net.NetworkInformation;
 
 namespace HardwareLibrary

@@ -1,6 +1,6 @@
 namespace HardwareLibrary
 {
-    using BritetecDevice.Interface;
+    using CipDevice.Interface;
     using Messaging;
     using Messaging.Messages;
     using System;

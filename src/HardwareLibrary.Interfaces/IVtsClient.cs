@@ -1,0 +1,6 @@
+namespace HardwareLibrary.Interfaces
+{
+    public interface IVtsClient
+    {
+    }
+}

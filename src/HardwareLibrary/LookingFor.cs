@@ -1,0 +1,12 @@
+namespace HardwareLibrary
+{
+    /// <summary>
+    /// Where Log.maskTransmission is in a name="value" pair.
+    /// </summary>
+    internal enum LookingFor
+    {
+        Equal,
+        FirstQuote,
+        SecondQuote
+    }
+}
