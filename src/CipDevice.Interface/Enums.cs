@@ -21,17 +21,17 @@ namespace CipDevice.Interface
 
     /// <summary>
     /// The back-office servers (TSL, VTS) a setup reports to. Preview and UAT are one host,
-    /// LocalHost and Local are this machine.
+    /// LocalHost and Local are this machine (written as Preview and LocalHost, as setReportingEndpoint reads them).
     /// </summary>
     public enum eReportingEndpoint
     {
         Production,
         Staging,
         Dev,
-        Preview,
-        UAT = Preview,
-        LocalHost,
-        Local = LocalHost,
+        UAT,
+        Preview = UAT,
+        Local,
+        LocalHost = Local,
         PaymentServiceLayerCustomUrl,
         PaymentServiceLayerReleaseCustomUrl
     }

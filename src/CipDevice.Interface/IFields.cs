@@ -200,6 +200,9 @@ namespace CipDevice.Interface
         string ReportFileName { get; set; }
 
         bool ReportHistory();
+        bool ReportOpenBatch();
+        bool ReportOpenBatchToFile(string fileName);
+        bool ReportTransactionsToFile(string fileName, string fromDate, string toDate);
     }
 
     public interface ICustomerFields
