@@ -81,7 +81,6 @@ namespace HardwareLibrary
         {
             try
             {
-                ResultsFields.Clear();
                 TransFields.TransType = transType;
                 ResultsFields.TransactionType = transType;
                 bool inCustomerMode = ConfigFields.inCustomerMode();
