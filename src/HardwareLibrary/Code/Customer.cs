@@ -1098,8 +1098,6 @@ namespace HardwareLibrary {
                 reader.Close();
             }
             finally {
-                if (sendRequest != null)
-                    sendRequest.GetRequestStream().Close();
                 if (myResponse != null)
                     myResponse.GetResponseStream().Close();
             }
@@ -1157,7 +1155,7 @@ namespace HardwareLibrary {
                 rootNode.AppendChild(merchantNumberNode);
 
                 XmlNode cardNumberNode = doc.CreateNode(XmlNodeType.Element, "cardnumber", "");
-                cardNumberNode.InnerText = xmlDoc.GetAttribute("AccountData");
+                cardNumberNode.InnerText = easyIntegrator.TransFields.AccountData;
                 rootNode.AppendChild(cardNumberNode);
 
                 XmlNode mkey = doc.CreateNode(XmlNodeType.Element, "password", "");
@@ -1219,9 +1217,9 @@ namespace HardwareLibrary {
         private void validateUri(string s, bool inTestMode) {
             string server = "." + s.ToLower();
             bool isOk = (server.Contains(".mivono.com") ||
-                         server.Contains(".mivonotestserver.com") ||
-                         server.Contains(".mivonogserver1.com") ||
-                         server.Contains(".mivonogserver2.com"));
+                         server.Contains(".mivonotestserver.example") ||
+                         server.Contains(".mivonogserver1.example") ||
+                         server.Contains(".mivonogserver2.example"));
 
             if (!isOk)
                 throw new Exception("Invalid gift server URL.");
