@@ -310,7 +310,7 @@ namespace HardwareLibrary
 
 		    var dataToSend = new JavaScriptSerializer().Serialize(this);
 
-		    dataToSend = dataToSend = "{\"TransactionResults\" : [" + dataToSend + "]}"; //Since this method we build the json here
+		    var body = "{\"TransactionResults\" : [" + dataToSend + "]}"; //Since this method we build the json here
 
 		    var date = DateTime.Now.ToString("yyyy-M-dd");
 		    var time = DateTime.Now.ToString("hh:mm:ss tt");
@@ -326,7 +326,7 @@ namespace HardwareLibrary
                 using (var streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
                 {
 
-                    streamWriter.Write(dataToSend);
+                    streamWriter.Write(body);
                     streamWriter.Flush();
                     streamWriter.Close();
 
