@@ -10,7 +10,7 @@ namespace IOC
     {
         public static Container Container { get; } = new Container
         {
-            Options = { DefaultScopedLifestyle = new ThreadScopedLifestyle() }
+            Options = { DefaultScopedLifestyle = new ThreadScopedLifestyle(), EnableAutoVerification = false }
         };
     }
 }

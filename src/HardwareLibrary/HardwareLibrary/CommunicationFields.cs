@@ -17,7 +17,7 @@ namespace HardwareLibrary
         public static Int32 TIME_TO_WAIT = 90000;
         public static Int32 EI_TIMEOUT = 3600;
         public static Int32 EI_PORT = 8000;
-        private static String GIFT_TEST_PRIMARY_URL = "www.mivonotestserver.example";
+        private const String GIFT_TEST_PRIMARY_URL = "www.mivonotestserver.example";
         private readonly IEasyIntegrator _easyIntegrator = null;
         private Int32 m_TimeToWait = TIME_TO_WAIT;
         private Int32 m_eiTimeout = EI_TIMEOUT;
@@ -133,9 +133,9 @@ namespace HardwareLibrary
             switch (sReportingEndpoint)
             {
                 case "Staging": ReportingEndpoint = eReportingEndpoint.Staging; break;
-                case "Preview": ReportingEndpoint = eReportingEndpoint.Preview; break;
+                case "Preview": case "UAT": ReportingEndpoint = eReportingEndpoint.Preview; break;
                 case "Dev": ReportingEndpoint = eReportingEndpoint.Dev; break;
-                case "LocalHost": ReportingEndpoint = eReportingEndpoint.LocalHost; break;
+                case "LocalHost": case "Local": ReportingEndpoint = eReportingEndpoint.LocalHost; break;
                 default: ReportingEndpoint = eReportingEndpoint.Production;  break;
             }
         
@@ -196,8 +196,8 @@ namespace HardwareLibrary
 
         public String GiftTestPrimaryURL
         {
-            get { return GIFT_TEST_PRIMARY_URL; }
-            set { GIFT_TEST_PRIMARY_URL = value; }
+            get;
+            set;
         }
 
         public String GiftTestSecondaryURL { get; set; }
