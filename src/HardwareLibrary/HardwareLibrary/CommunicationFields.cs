@@ -133,9 +133,9 @@ namespace HardwareLibrary
             switch (sReportingEndpoint)
             {
                 case "Staging": ReportingEndpoint = eReportingEndpoint.Staging; break;
-                case "Preview": case "UAT": ReportingEndpoint = eReportingEndpoint.Preview; break;
+                case "Preview": ReportingEndpoint = eReportingEndpoint.Preview; break;
                 case "Dev": ReportingEndpoint = eReportingEndpoint.Dev; break;
-                case "LocalHost": case "Local": ReportingEndpoint = eReportingEndpoint.LocalHost; break;
+                case "LocalHost": ReportingEndpoint = eReportingEndpoint.LocalHost; break;
                 default: ReportingEndpoint = eReportingEndpoint.Production;  break;
             }
         
