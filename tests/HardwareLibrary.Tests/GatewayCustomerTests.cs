@@ -22,19 +22,6 @@ namespace HardwareLibrary.Tests
             _does = does;
         }
 
-        /// <summary>
-        /// Sets a refusing view where none is set: the container calls every view once when it is first used.
-        /// </summary>
-        public static void SetAll()
-        {
-            Views.Screen = Views.Screen ?? (() => new UserAnswers(false));
-            Views.Question = Views.Question ?? (() => new UserAnswers(false));
-            Views.Dialog = Views.Dialog ?? (() => new UserAnswers(false));
-            Views.RecurringPayments = Views.RecurringPayments ?? (() => new UserAnswers(false));
-            Views.CustomerTransaction = Views.CustomerTransaction ?? (() => new UserAnswers(false));
-            Views.EnterPassword = Views.EnterPassword ?? (() => new UserAnswers(false));
-        }
-
         public bool Shown { get; private set; }
         public bool? DialogResult { get; private set; }
         public string PaymentName { get; set; }
@@ -68,7 +55,6 @@ namespace HardwareLibrary.Tests
         public GatewayCustomerTests()
         {
             _customer = (Customer)_ei.Customer;
-            UserAnswers.SetAll();
         }
 
         private string NewCustomer(string lastName = "Ortiz", string company = "")
