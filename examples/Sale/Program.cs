@@ -18,7 +18,6 @@ internal static class Program
         ei.TransFields.Cashier = "Ann";
         ei.TransFields.TransactionReference = "INV-1042";
         ei.TransFields.AccountData = ";4111111111111111=" + DateTime.Now.AddYears(2).ToString("yyMM") + "1010000000000?";
-        ei.TransFields.processSwipe(ei.TransFields.AccountData);
 
         bool approved = ei.Transaction("CreditSale");
 
