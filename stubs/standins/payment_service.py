@@ -10,13 +10,12 @@ Completion (of the authorization that UniqueTransRef names, else a force with it
 transaction that UniqueTransRef names). The message carries the reference of the new transaction.
 GET /CardType/{first six} answers the card type of that prefix ({"CardType": ...}), 404 when it knows none.
 """
-import datetime
 import itertools
 import json
 import threading
 from decimal import Decimal
 
-from local_processor import card_type as card_type_of, luhn
+from local_processor import card_type as card_type_of, expired, luhn
 
 CARD_NAMES = {"VI": "Visa", "MC": "MasterCard", "AX": "American Express", "DS": "Discover"}
 FSA_PARTS = ("RxAmount", "ClinicalAmount", "DentalAmount", "VisionAmount", "CopayAmount")
@@ -45,10 +44,7 @@ def card_error(data):
     account, expiry = card_of(data)
     if not account.isdigit() or not luhn(account):
         return "DECLINED: INVALID CARD NUMBER"
-    if len(expiry) != 6 or not expiry.isdigit() or not 1 <= int(expiry[4:]) <= 12:
-        return "DECLINED: CARD EXPIRED"
-    year, month = int(expiry[:4]), int(expiry[4:])
-    if datetime.date(year + month // 12, month % 12 + 1, 1) <= datetime.date.today():
+    if len(expiry) != 6 or expired(expiry[4:] + expiry[2:4]):
         return "DECLINED: CARD EXPIRED"
     return ""
 
