@@ -58,6 +58,41 @@ namespace HardwareLibrary.Tests
         }
 
         [Fact]
+        public void NextTransactionOnTheSameEasyIntegratorIsBuiltFromItsOwnCard()
+        {
+            var ei = Sale(20M);
+            ei.ResultsFields.Clear();
+            ei.TransFields.AmountTotal = 5M;
+            ei.TransFields.AccountData = "5454545454545454";
+            ei.TransFields.AccountExpirationDate = DateTime.Now.AddYears(1).ToString("MMyy");
+            ei.TransFields.BillingName = "Ana Other";
+
+            Assert.True(ei.Transaction("CreditSale"), ei.ResultsFields.ResultMessage);
+            Assert.Equal("Keyed", ei.ResultsFields.AccountEntryMethod);
+            Assert.Equal("Ana Other", ei.ResultsFields.BillingName);
+            Assert.Equal("545454******5454", ei.ResultsFields.MaskedAccount);
+
+            ei.ResultsFields.Clear();
+            ei.TransFields.BillingName = "";
+            ei.TransFields.AccountData = ";4111111111111111=" + DateTime.Now.AddYears(-1).ToString("yyMM") + "1010000000000?";
+            Assert.False(ei.Transaction("CreditSale"));
+            Assert.Contains("EXPIRED", ei.ResultsFields.ResultMessage);
+        }
+
+        [Fact]
+        public void CashierNameOutsideAsciiReachesTheProcessorWhole()
+        {
+            var ei = Setup.NewEasyIntegrator();
+            ei.TransFields.AmountTotal = 8.5M;
+            ei.TransFields.Cashier = "Zo\u00eb";
+            ei.TransFields.AccountData = Setup.Track2("4111111111111111");
+
+            Assert.True(ei.Transaction("CreditSale"), ei.ResultsFields.ResultMessage);
+            Assert.Equal(8.5M, ei.ResultsFields.AmountProcessed);
+            Assert.Equal("411111******1111", ei.ResultsFields.MaskedAccount);
+        }
+
+        [Fact]
         public void AuthorisationIsAnsweredAsCreditAuth()
         {
             var ei = Setup.NewEasyIntegrator();

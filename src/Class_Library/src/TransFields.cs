@@ -985,6 +985,7 @@ namespace HardwareLibrary
         public void reset()
         {
             isPreAuth = false;
+            isSwipe = false;
             isEncryptedKeyedIn = false;
             wasSwipeEncrypted = false;
             isUniqueTranTAToken = false;

@@ -59,10 +59,9 @@ namespace HardwareLibrary
 
                 s = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + s;
 
-                int iBytes = s.Length;
-                request.ContentLength = iBytes;
-
                 byte[] outbytes = Encoding.Default.GetBytes(s);
+                int iBytes = outbytes.Length;
+                request.ContentLength = iBytes;
 
                 // Write the GET or POST headers and data on Request Stream
 
