@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using CipDevice.Interface;
 using HardwareLibrary;
 
 // A point-of-sale program's part: create EasyIntegrator, load the setup, fill the sale, call, print the result.
@@ -11,8 +10,7 @@ internal static class Program
     {
         var ei = new EasyIntegrator();
         ei.DocParams.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "setup.xml"));
-        ei.ConfigFields.populate(ei.DocParams.DocumentElement.GetElement("ConfigFields"), true);
-        ei.CommunicationFields.populate(ei.DocParams.DocumentElement.GetElement("CommunicationFields"));
+        ei.LoadSetup();
 
         ei.TransFields.AmountTotal = 24.95M;
         ei.TransFields.Cashier = "Ann";

@@ -8,8 +8,8 @@ using Messaging.Messages;
 namespace HardwareLibrary
 {
     /// <summary>
-    /// The library's entry point: a point-of-sale program creates it, loads its setup into DocParams,
-    /// ConfigFields and CommunicationFields, fills the Fields of a transaction and calls Transaction.
+    /// The library's entry point: a point-of-sale program creates it, loads its setup into DocParams and calls
+    /// LoadSetup, fills the Fields of a transaction and calls Transaction.
     /// </summary>
     public sealed class EasyIntegrator : IEasyIntegrator
     {
@@ -70,6 +70,17 @@ namespace HardwareLibrary
         public bool IsConfiguredAsEncryptedSwipe
         {
             get { return ConfigFields.EncryptedSwipe; }
+        }
+
+        /// <summary>
+        /// Populates ConfigFields and CommunicationFields from DocParams and, in customer mode, connects the
+        /// Customer to the gateway.
+        /// </summary>
+        public void LoadSetup()
+        {
+            ConfigFields.populate(DocParams.DocumentElement.GetElement("ConfigFields"), true);
+            CommunicationFields.populate(DocParams.DocumentElement.GetElement("CommunicationFields"));
+            if (ConfigFields.inCustomerMode()) Customer.setConnectionParams(CommunicationFields);
         }
 
         public bool CreditAuth()

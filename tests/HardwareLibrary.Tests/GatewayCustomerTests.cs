@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using CipDevice.Interface.UsaEpay;
 using CipDevice.Interface;
@@ -103,6 +104,27 @@ namespace HardwareLibrary.Tests
             Assert.Equal("************1111", _ei.ResultsFields.MaskedAccount);
             Assert.Equal("VI", _ei.ResultsFields.AccountCardType);
             Assert.Equal(42M, _ei.ResultsFields.AmountProcessed);
+        }
+
+        [Fact]
+        public void LoadedSetupReachesTheGatewayBeforeAnyTransaction()
+        {
+            string custRef = NewCustomer();
+            Assert.Equal(custRef, _customer.getCustomerRef(_id));
+
+            _customer.PaymentID = AddCard();
+            _ei.TransFields.AmountTotal = 18M;
+            Assert.True(_customer.runCustomerTransaction("CreditSale", _ei), _ei.ResultsFields.ResultMessage);
+            string file = Path.Combine(Path.GetTempPath(), "gw-open-batch-" + _id + ".csv");
+            try
+            {
+                Assert.True(_ei.ReportsFields.ReportOpenBatchToFile(file), _ei.ResultsFields.ResultMessage);
+                Assert.Contains(_ei.ResultsFields.UniqueTransID, File.ReadAllText(file));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         [Fact]

@@ -139,7 +139,6 @@ namespace HardwareLibrary.Tests
         public void TestAccountAsksTheGatewayForTheAccount()
         {
             var keyless = Setup.NewEasyIntegrator("MivoNo.net");
-            keyless.Customer.setConnectionParams(keyless.CommunicationFields);
 
             Assert.True(Customer.TestAccount(true));
             Assert.Equal("Specified source key not found.", Assert.ThrowsAny<Exception>(() => ((Customer)keyless.Customer).TestAccount(true)).Message);

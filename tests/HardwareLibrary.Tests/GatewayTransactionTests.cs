@@ -10,10 +10,8 @@ namespace HardwareLibrary.Tests
     {
         public static EasyIntegrator NewEasyIntegrator(string sourceKey, string more = "")
         {
-            var ei = Setup.NewEasyIntegrator("MivoNo.net", communicationAttributes: "UserName=\"" + Hatzfana.hatzfen(sourceKey) +
-                                                                                  "\" Password=\"" + Hatzfana.hatzfen("1234") + "\" " + more);
-            ei.Customer.setConnectionParams(ei.CommunicationFields);
-            return ei;
+            return Setup.NewEasyIntegrator("MivoNo.net", communicationAttributes: "UserName=\"" + Hatzfana.hatzfen(sourceKey) +
+                                                                                "\" Password=\"" + Hatzfana.hatzfen("1234") + "\" " + more);
         }
 
         public static TransFields Fields(this EasyIntegrator ei)

@@ -35,8 +35,7 @@ namespace HardwareLibrary.Tests
                 "<CommunicationFields MachineNameIP=\"localhost\" Port=\"{2}\" TimeToWait=\"30000\" ReportingEndpoint=\"{3}\" {4}/>" +
                 "<Devices><Pinpads SelectedDevice=\"None\"/></Devices></Setup>",
                 processor, configAttributes, localPort, reportingEndpoint, communicationAttributes));
-            ei.ConfigFields.populate(ei.DocParams.DocumentElement.GetElement("ConfigFields"), true);
-            ei.CommunicationFields.populate(ei.DocParams.DocumentElement.GetElement("CommunicationFields"));
+            ei.LoadSetup();
             return ei;
         }
 
