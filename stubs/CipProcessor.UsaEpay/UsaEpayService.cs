@@ -1,17 +1,22 @@
 // STAND-IN for the client of the UsaEpay payment gateway (the "MivoNo.net" processor), which Customer loads with
 // CipHal.LoadService and which talks to an outside gateway that cannot be had here. It does the gateway's work on
-// its own in-memory state, kept process-wide and per merchant account (one account per SourceKey of the token):
-// customers with their payment methods, stored cards, transactions with reference numbers, and batches.
+// its own in-memory state, kept process-wide and per merchant account: customers with their payment methods, stored
+// cards, transactions with reference numbers, and batches.
+// The merchant accounts it knows are those of accounts.json beside it: source key, PIN, and the details that
+// getAccountDetails answers. A token whose source key is not there, or whose PIN hash is not the SHA-1 of source key,
+// seed and PIN, is refused with a SoapException.
 // A card is approved when its number passes the Luhn check and its expiry date has not passed, else declined with
 // an error; an unknown reference, customer or payment method is a SoapException, as the gateway answers.
 // Reports and searches answer from the transactions held, their bodies base64 as the gateway sends them.
-// The PIN hash of the token is not checked (the stand-in does not know the merchants' PINs).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Text;
+using System.Web.Script.Serialization;
 using System.Web.Services.Protocols;
 using CipDevice.Interface;
 using CipDevice.Interface.UsaEpay;
@@ -23,9 +28,11 @@ namespace CipProcessor.UsaEpay
         private const string Sale = "Sale", Credit = "Credit", AuthOnly = "Auth Only", Check = "Check", CheckCredit = "Check Credit";
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         private static readonly object Sync = new object();
-        private static readonly Dictionary<string, Account> Accounts = new Dictionary<string, Account>();
         private static readonly Random Random = new Random();
         private static long _lastNumber = 100000;
+        private static readonly Dictionary<string, Account> Accounts = new JavaScriptSerializer()
+            .Deserialize<List<Merchant>>(File.ReadAllText(Path.Combine(Path.GetDirectoryName(new Uri(typeof(UsaEpayService).Assembly.CodeBase).LocalPath), "accounts.json")))
+            .ToDictionary(m => m.SourceKey, m => new Account { Merchant = m });
 
         private static readonly Dictionary<string, string> GatewayCardTypes = new Dictionary<string, string>
         {
@@ -404,7 +411,8 @@ namespace CipProcessor.UsaEpay
         {
             return Run(token, a => new AccountDetails
             {
-                CreditCardPlatform = "Stand-in", CheckPlatform = "Stand-in", DebitCardSupport = false, Industry = "Retail"
+                CreditCardPlatform = a.Merchant.CreditCardPlatform, CheckPlatform = a.Merchant.CheckPlatform,
+                DebitCardSupport = a.Merchant.DebitCardSupport, Industry = a.Merchant.Industry
             });
         }
 
@@ -412,8 +420,15 @@ namespace CipProcessor.UsaEpay
 
         #region State
 
+        private sealed class Merchant : AccountDetails
+        {
+            public string SourceKey { get; set; }
+            public string Pin { get; set; }
+        }
+
         private sealed class Account
         {
+            public Merchant Merchant;
             public readonly Dictionary<string, Cust> Customers = new Dictionary<string, Cust>();
             public readonly List<Txn> Transactions = new List<Txn>();
             public readonly Dictionary<string, Card> Tokens = new Dictionary<string, Card>();
@@ -463,9 +478,15 @@ namespace CipProcessor.UsaEpay
 
         private static Account AccountOf(UeSecurityToken token)
         {
-            if (token == null || string.IsNullOrWhiteSpace(token.SourceKey)) throw Fault("Specified source key not found.");
             Account a;
-            if (!Accounts.TryGetValue(token.SourceKey, out a)) Accounts[token.SourceKey] = a = new Account();
+            if (token == null || !Accounts.TryGetValue(token.SourceKey ?? "", out a)) throw Fault("Specified source key not found.");
+            UeHash pin = token.PinHash ?? new UeHash();
+            using (SHA1 sha1 = SHA1.Create())
+            {
+                byte[] hash = sha1.ComputeHash(Encoding.Default.GetBytes(token.SourceKey + pin.Seed + a.Merchant.Pin));
+                if (!string.Equals(pin.HashValue, string.Concat(hash.Select(b => b.ToString("x2"))), StringComparison.OrdinalIgnoreCase))
+                    throw Fault("Invalid PIN hash.");
+            }
             return a;
         }
 

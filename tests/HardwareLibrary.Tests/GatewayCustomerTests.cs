@@ -205,8 +205,7 @@ namespace HardwareLibrary.Tests
         [Fact]
         public void MultiLocationChargesACopyInTheLocationAccount()
         {
-            string location = "gw-location-" + _id;
-            var ei = Gateway.NewEasyIntegrator(location, "IsMultiLocation=\"True\" MultiLocUserName=\"" + Hatzfana.hatzfen("gw-master-key") +
+            var ei = Gateway.NewEasyIntegrator("gw-location-key", "IsMultiLocation=\"True\" MultiLocUserName=\"" + Hatzfana.hatzfen("gw-master-key") +
                                                          "\" MultiLocPassword=\"" + Hatzfana.hatzfen("1234") + "\"");
             var customer = (Customer)ei.Customer;
             customer.customerFields.LastName = "Ortiz";

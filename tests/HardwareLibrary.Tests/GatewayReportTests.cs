@@ -2,13 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Messaging;
+using Messaging.Messages;
 using Xunit;
 
 namespace HardwareLibrary.Tests
 {
     public class GatewayReportTests : IDisposable
     {
-        private readonly EasyIntegrator _ei = Gateway.NewEasyIntegrator("gw-report-" + Guid.NewGuid());
+        private readonly EasyIntegrator _ei = Gateway.NewEasyIntegrator(Gateway.UnusedSourceKey());
         private readonly string _file = Path.Combine(Path.GetTempPath(), "gw-report-" + Guid.NewGuid() + ".csv");
 
         public void Dispose()
@@ -138,10 +140,24 @@ namespace HardwareLibrary.Tests
         [Fact]
         public void TestAccountAsksTheGatewayForTheAccount()
         {
-            var keyless = Setup.NewEasyIntegrator("MivoNo.net");
+            var trans = (Customer)Gateway.NewEasyIntegrator("gw-trans-key").Customer;
+            var wrongPin = (Customer)Gateway.NewEasyIntegrator("gw-trans-key", pin: "4321").Customer;
+            var unknown = (Customer)Gateway.NewEasyIntegrator("gw-unknown-key").Customer;
+            string shown = null;
+            MessageBus.Receive<ShowAlertMessage>(this, m => shown = m.Message);
+            try
+            {
+                Assert.True(trans.TestAccount(false));
+            }
+            finally
+            {
+                MessageBus.UnRegister<ShowAlertMessage>(this);
+            }
 
-            Assert.True(Customer.TestAccount(true));
-            Assert.Equal("Specified source key not found.", Assert.ThrowsAny<Exception>(() => ((Customer)keyless.Customer).TestAccount(true)).Message);
+            Assert.Contains("Credit Card Platform: First Data", shown);
+            Assert.Contains("Debit Card Support: Yes", shown);
+            Assert.Equal("Invalid PIN hash.", Assert.ThrowsAny<Exception>(() => wrongPin.TestAccount(true)).Message);
+            Assert.Equal("Specified source key not found.", Assert.ThrowsAny<Exception>(() => unknown.TestAccount(true)).Message);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Xunit;
 
 namespace HardwareLibrary.Tests
@@ -8,10 +9,20 @@ namespace HardwareLibrary.Tests
     /// </summary>
     internal static class Gateway
     {
-        public static EasyIntegrator NewEasyIntegrator(string sourceKey, string more = "")
+        private static int _usedAccounts;
+
+        public static EasyIntegrator NewEasyIntegrator(string sourceKey, string more = "", string pin = "1234")
         {
             return Setup.NewEasyIntegrator("MivoNo.net", communicationAttributes: "UserName=\"" + Hatzfana.hatzfen(sourceKey) +
-                                                                                "\" Password=\"" + Hatzfana.hatzfen("1234") + "\" " + more);
+                                                                                "\" Password=\"" + Hatzfana.hatzfen(pin) + "\" " + more);
+        }
+
+        /// <summary>
+        /// The source key of an account of stubs/CipProcessor.UsaEpay/accounts.json that no other test uses.
+        /// </summary>
+        public static string UnusedSourceKey()
+        {
+            return "gw-account-" + Interlocked.Increment(ref _usedAccounts);
         }
 
         public static TransFields Fields(this EasyIntegrator ei)
@@ -160,7 +171,7 @@ namespace HardwareLibrary.Tests
         [InlineData("ACHSale", "Invalid Transaction. The Transaction Reference points to a Credit Transaction", 30)]
         public void QuickTransactionRunsAgainOnAnEarlierCard(string transType, string refused, int settled)
         {
-            var ei = Gateway.NewEasyIntegrator("gw-quick-" + Guid.NewGuid());
+            var ei = Gateway.NewEasyIntegrator(Gateway.UnusedSourceKey());
             Assert.True(Gateway.Card(ei, "CreditSale", 30M, "371449635398431"));
             string earlier = ei.ResultsFields.UniqueTransID, batch = ei.ResultsFields.BatchNumber.Split(' ')[0];
 
