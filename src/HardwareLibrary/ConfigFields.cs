@@ -398,7 +398,7 @@ namespace HardwareLibrary
             this.Processor = elem.GetField( PROCESSOR);
             this.ScreenNumber = elem.GetAttribute(SCREENNUMBER).ParseInt(1);
             this.PopupOnDebit = elem.GetBoolField(POPUPONDEBIT, true);
-            this.IsEmvMoto = elem.GetBoolField(ISCANADAEMVMOTO, true);
+            this.IsEmvMoto = elem.GetBoolField(ISCANADAEMVMOTO);
             this.DisplayResultScreen = elem.GetBoolField(DISPLAYRESULTSCREEN, true);
             this.DisplayResultScreenOnError = elem.GetBoolField(DISPLAYRESULTSCREENONERROR, false);
             this.DisplayNoResult = elem.GetBoolField(DISPLAYNORESULT, false);

@@ -65,6 +65,9 @@ namespace HardwareLibrary
             Footer1 = StaticMethods.GetField(elem, FOOTER1);
             Footer2 = StaticMethods.GetField(elem, FOOTER2);
             Footer3 = StaticMethods.GetField(elem, FOOTER3);
+            UseTips = StaticMethods.GetBoolField(elem, USE_TIPS);
+            UseFees = StaticMethods.GetBoolField(elem, USE_FEES);
+            UseLevel2 = StaticMethods.GetBoolField(elem, USE_LEVEL2);
         }
 
         public void getReceiptFieldsAsXml(XmlElement elem)
@@ -79,6 +82,9 @@ namespace HardwareLibrary
             StaticMethods.SetAttribute(elem, FOOTER1, Footer1);
             StaticMethods.SetAttribute(elem, FOOTER2, Footer2);
             StaticMethods.SetAttribute(elem, FOOTER3, Footer3);
+            StaticMethods.SetAttribute(elem, USE_TIPS, UseTips.ToString());
+            StaticMethods.SetAttribute(elem, USE_FEES, UseFees.ToString());
+            StaticMethods.SetAttribute(elem, USE_LEVEL2, UseLevel2.ToString());
  
         }
     }

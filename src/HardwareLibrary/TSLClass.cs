@@ -18,6 +18,7 @@ namespace HardwareLibrary
     public class TSLClass : ITslClass
     {
         private readonly IEasyIntegrator _easyIntegrator;
+        private static readonly object MissingTransactionFiles = new object();
 
         [DataMember]
         public CommunicationFields communicationFields { get; set; }
@@ -201,9 +202,12 @@ namespace HardwareLibrary
                 }
                 finally
                 {
-                    if (failedTransaction)
-                        Log.AdhocLog(date + "MissingTransactionResult.txt", time + " - " + dataToSend + Environment.NewLine);
-                    SendMissingTransactionLogs();
+                    lock (MissingTransactionFiles)
+                    {
+                        if (failedTransaction)
+                            Log.AdhocLog(date + "MissingTransactionResult.txt", time + " - " + dataToSend + Environment.NewLine);
+                        SendMissingTransactionLogs();
+                    }
                 }
             })
             {
@@ -359,7 +363,8 @@ namespace HardwareLibrary
             finally
             {
                 if (failedTransaction)
-                    Log.AdhocLog(date + "MissingTransactionResult.txt", time + " - " + dataToSend + Environment.NewLine);
+                    lock (MissingTransactionFiles)
+                        Log.AdhocLog(date + "MissingTransactionResult.txt", time + " - " + dataToSend + Environment.NewLine);
             }
         }
 
@@ -403,6 +408,7 @@ namespace HardwareLibrary
                             if (!initialTransactionResult.Success || initialTransactionResult.StatusCode != 200)
                             {
                                 MessageBus.Send(new LogMessage { Text = "TSL ERROR - Could not get TransactionId. Creating local values for transaction results." });
+                                initialTransactionResult.Result = initialTransactionResult.Result ?? new InitialTransactionResponse.InitialTransactionResult();
                                 initialTransactionResult.Result.TransactionId = Guid.NewGuid();
                                 initialTransactionResult.Result.ExternalTransactionId = initialTransactionResult.Result.TransactionId.ToString("N").Substring(0, 10);
                                 initialTransactionResult.Result.InitialDate = DateTime.UtcNow;
@@ -478,6 +484,7 @@ namespace HardwareLibrary
                     if (httpResponse.StatusCode != HttpStatusCode.OK)
                     {
                         MessageBus.Send(new LogMessage { Text = $"Unable to get transaction reference from TSL - HttpStatusCode {httpResponse.StatusCode}." });
+                        httpResponse.Close();
                         return null;
                     }
                     using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
@@ -526,7 +533,7 @@ namespace HardwareLibrary
                               _easyIntegrator.TransFields.ReportName;
                         break;
                     case eReportingEndpoint.Local :
-                        Url = "https://localhost/Locations/" + locationId + "/Reports/" +
+                        Url = "http://localhost:8811/Locations/" + locationId + "/Reports/" +
                               _easyIntegrator.TransFields.ReportName;
                         break;
                     case eReportingEndpoint.Dev :
@@ -564,6 +571,7 @@ namespace HardwareLibrary
                 if (httpResponse.StatusCode != HttpStatusCode.OK)
                 {
                     MessageBus.Send(new LogMessage{Text = $"Unable to get report from TSL - HttpStatusCode {httpResponse.StatusCode}."});
+                    httpResponse.Close();
                     return false;
                 }
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))

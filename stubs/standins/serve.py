@@ -6,7 +6,7 @@ its input and keeps its state in memory:
   local  local_processor.py  the local payment server ("Local Server" processor), http on --local-port (9010)
   gift   gift_server.py      the gift card server, https /cip_process_card.cgi
   psl    payment_service.py  the payment service layer, http on port 80
-  tsl    tsl_server.py       the TSL transaction reporting server, http on 8811, reports over https
+  tsl    tsl_server.py       the TSL transaction reporting server, http on 8811
   vts    vts_server.py       the VTS registration and version server, http on 8812, and https
 
 Usage: python3 stubs/standins/serve.py SERVICE... [--local-port N]

@@ -1,10 +1,10 @@
-"""STAND-IN for the TSL transaction reporting server that TSLClass talks to (http on 8811, reports over https).
+"""STAND-IN for the TSL transaction reporting server that TSLClass talks to (http on 8811).
 
 It keeps in memory what it is sent. Transaction/Begin opens a transaction and answers its new TransactionId
 and ExternalTransactionId; TransactionResult and TransactionResults store the results of the TSLClass
 documents they receive (under their TransactionId, or a new one); Transaction/Token answers the token info
 of a stored transaction and GET Transaction/Token/{ref} its details, {ref} being its ExternalTransactionId,
-its TransactionId or the processor's UniqueTransID. Locations/{id}/Reports/{name} (https) builds the named
+its TransactionId or the processor's UniqueTransID. Locations/{id}/Reports/{name} builds the named
 report (Transactions or Summary) of the location's stored results, as Text or Csv, between startDate and
 endDate, which are compared with each result's local time (ComputerDateTime plus ComputerTimeZoneOffset).
 Answers are JSON in the forms TSLClass reads (Success, StatusCode, Result; dates as \\/Date(ms)\\/).
@@ -183,4 +183,4 @@ def routes(args):
             (8811, "POST", "/TransactionResults", transaction_results),
             (8811, "POST", "/Transaction/Token", token),
             (8811, "GET", "/Transaction/Token/([^/]+)", details),
-            (443, "GET", "/Locations/([^/]+)/Reports/([^/]+)", report)]
+            (8811, "GET", "/Locations/([^/]+)/Reports/([^/]+)", report)]

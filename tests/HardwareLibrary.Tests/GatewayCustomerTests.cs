@@ -203,6 +203,23 @@ namespace HardwareLibrary.Tests
         }
 
         [Fact]
+        public void RunTransactionOnACustomerReferenceChargesThePaymentTheUserPicks()
+        {
+            string custRef = NewCustomer();
+            string card = AddCard();
+            Views.CustomerTransaction = () => new UserAnswers(true, v =>
+                v.CustomerTransactionModel.SelectedPaymentMethod = _customer.CustomerObject.PaymentMethods.Single(p => p.MethodID == card));
+            _ei.Fields().Clear();
+            _customer.CustomerRef = custRef;
+            _ei.TransFields.AmountTotal = 42M;
+
+            _customer.runTransaction(TestXml.Parse("<Document><Params TransactionType=\"CreditSale\" AmountTotal=\"42.00\"/></Document>").OwnerDocument);
+            Assert.True(_ei.ResultsFields.ResultStatus, _ei.ResultsFields.ResultMessage);
+            Assert.Equal(42M, _ei.ResultsFields.AmountProcessed);
+            Assert.Equal("************1111", _ei.ResultsFields.MaskedAccount);
+        }
+
+        [Fact]
         public void MultiLocationChargesACopyInTheLocationAccount()
         {
             var ei = Gateway.NewEasyIntegrator("gw-location-key", "IsMultiLocation=\"True\" MultiLocUserName=\"" + Hatzfana.hatzfen("gw-master-key") +

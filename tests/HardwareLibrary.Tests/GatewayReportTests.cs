@@ -103,6 +103,7 @@ namespace HardwareLibrary.Tests
             Assert.EndsWith(" - 2", _ei.ResultsFields.BatchNumber);
             Assert.True(Customer.getBatchStatus(_ei, batchRef));
             Assert.Equal(batchRef + " - 1", _ei.ResultsFields.BatchNumber);
+            Assert.False(Customer.getBatchStatus(_ei, "999999"));
         }
 
         [Theory]

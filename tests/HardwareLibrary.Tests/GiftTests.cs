@@ -1,3 +1,4 @@
+using System.Net;
 using Xunit;
 
 namespace HardwareLibrary.Tests
@@ -45,6 +46,7 @@ namespace HardwareLibrary.Tests
                 Assert.True(Gift(ei, "Void", 0M, ei.ResultsFields.ApprovalNumberResult));
                 Assert.Equal("Void", ei.ResultsFields.TransactionType);
                 Assert.Equal(20.5M, ei.ResultsFields.AmountProcessed);
+                Assert.Equal(SecurityProtocolType.Tls12, ServicePointManager.SecurityProtocol);
 
                 Assert.True(Gift(ei, "GiftBalance", 0M));
                 Assert.Equal("GiftBalance", ei.ResultsFields.TransactionType);

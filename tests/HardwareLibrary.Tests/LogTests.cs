@@ -17,12 +17,12 @@ namespace HardwareLibrary.Tests
             string marker = Marker();
 
             ei.Log.logRequest("<Document Command=\"Transaction\"><Params Processor=\"Local Server\" Cashier=\"" + marker + "\" AccountData=\"4111111111111111\" " +
-                              "CVVNumber=\"123\" BillingName=\"John Doe\" AmountTotal=\"24.95\"/></Document>", Verbosity.Info);
+                              "CVVNumber=\"123\" BillingName=\"John Doe\" AmountTotal=\"24.95\" Password=\"pin42\" MultiLocPassword=\"key7\"/></Document>", Verbosity.Info);
             ei.Log.logReply("<Document ResultMessage=\"" + marker + "\" BillingName=\"JOHN DOE\" MaskedAccount=\"411111******1111\" " +
                             "UniqueTransID=\"7000012345678\"/>", Verbosity.Info);
 
             Assert.Contains("Request: <Document Command=\"Transaction\"><Params Processor=\"Local Server\" Cashier=\"" + marker + "\" " +
-                            "AccountData=\"************9999\" CVVNumber=\"999\" BillingName=\"ZZZZ ZZZ\" AmountTotal=\"24.95\"/></Document>", Logged(marker));
+                            "AccountData=\"************9999\" CVVNumber=\"999\" BillingName=\"ZZZZ ZZZ\" AmountTotal=\"24.95\" Password=\"ZZZ99\" MultiLocPassword=\"ZZZ9\"/></Document>", Logged(marker));
             // the kept names stay readable, but a run of six digits or more is hidden even in them
             Assert.Contains("Reply: <Document ResultMessage=\"" + marker + "\" BillingName=\"ZZZZ ZZZ\" MaskedAccount=\"**1111******1111\" " +
                             "UniqueTransID=\"*********9999\"/>", Logged(marker));

@@ -8,7 +8,8 @@ namespace HardwareLibrary.Tests
     public class ResultsTests
     {
         private const string License = "<License LicenseName=\"Corner Market\" StoreName=\"Store 12\" MerchantNumber=\"4445551234\" StoreAddress=\"1 Main St\" " +
-                                       "StoreAddress2=\"Suite 2\" City=\"Springfield, IL 62701\" StorePhone=\"555-0100\" Footer1=\"Thanks\" Footer2=\"\" Footer3=\"Bye\"/>";
+                                       "StoreAddress2=\"Suite 2\" City=\"Springfield, IL 62701\" StorePhone=\"555-0100\" Footer1=\"Thanks\" Footer2=\"\" Footer3=\"Bye\" " +
+                                       "UseTips=\"True\" UseFees=\"True\" UseLevel2=\"True\"/>";
 
         [Fact]
         public void ProcessorReplyFillsResultsFields()

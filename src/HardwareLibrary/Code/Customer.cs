@@ -865,7 +865,7 @@ namespace HardwareLibrary {
                 Thread t = new Thread(() => {
                     using (ThreadScopedLifestyle.BeginScope(IOC.Kernel.Container)) {
                         var f = IOC.Kernel.Container.GetInstance<ICipQuestion>();
-                        f.SetParams("Delete Customer?", "Confirm", System.Windows.Forms.MessageBoxIcon.Question, false);
+                        f.SetParams(questionStr, "Confirm", System.Windows.Forms.MessageBoxIcon.Question, false);
                         f.ShowDialog();
                         result = f.DialogResult.Value;
                     }
@@ -976,7 +976,7 @@ namespace HardwareLibrary {
             }
             catch (Exception ex) {
                 easyIntegrator.Log.log(String.Format("Exception in Customer.getBatchStatus : {0}", ex.Message), Verbosity.Error);
-                res = true;
+                res = false;
             }
 
             return res;
@@ -1069,7 +1069,7 @@ namespace HardwareLibrary {
 
             if (Trans.isGift(easyIntegrator.TransFields.TransType) ||
                 ((easyIntegrator.TransFields.TransType == "Void") && easyIntegrator.TransFields.UniqueTransRef.StartsWith("G")))
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             else
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             HttpWebRequest sendRequest = null;
@@ -1516,7 +1516,18 @@ namespace HardwareLibrary {
                                 if (paymentMethod == null) {
                                     throw new Exception("Transaction canceled.");
                                 }
+                                PaymentID = paymentMethod.MethodID;
                             }
+                            _transDetails = new TransactionDetail {
+                                Amount = amount,
+                                AmountSpecified = true,
+                                Clerk = getAttribute("Cashier"),
+                                Invoice = getAttribute("TransactionReference"),
+                                Tip = amountTip,
+                                TipSpecified = (amountTip > 0)
+                            };
+                            setComments(_transDetails, true);
+                            _response = runCustomerTransaction(CustomerRef, new CustomerTransactionRequest { Details = _transDetails }, getCustomerTransaction(_transType), PaymentID);
                         }
                         else {
                             _transDetails = new TransactionDetail {

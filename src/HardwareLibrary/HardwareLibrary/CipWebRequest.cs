@@ -59,7 +59,7 @@ namespace HardwareLibrary
 
                 s = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + s;
 
-                byte[] outbytes = Encoding.Default.GetBytes(s);
+                byte[] outbytes = Encoding.UTF8.GetBytes(s);
                 int iBytes = outbytes.Length;
                 request.ContentLength = iBytes;
 
@@ -78,6 +78,8 @@ namespace HardwareLibrary
                 // Show the response
                 using (Stream sout = rtmp.GetResponseStream())
                 {
+                    Decoder decoder = Encoding.UTF8.GetDecoder();
+                    char[] chars = new char[Encoding.UTF8.GetMaxCharCount(outbytes.Length)];
                     int numBytes;
                     do
                     {
@@ -87,7 +89,7 @@ namespace HardwareLibrary
                         {
                             continue;
                         }
-                        String tmp = Encoding.ASCII.GetString(outbytes, 0, numBytes);
+                        String tmp = new String(chars, 0, decoder.GetChars(outbytes, 0, numBytes, chars, 0));
 
                         response.Append(tmp);
 
