@@ -97,8 +97,8 @@ namespace HardwareLibrary
 
         public int SignatureReduction
         {
-            get { return _signatureReduction; }
-            set { _signatureReduction = value; }
+            get { return m_SignatureReduction; }
+            set { m_SignatureReduction = value; }
         }
         #endregion
 
@@ -111,20 +111,28 @@ namespace HardwareLibrary
         {
             try
             {
+                Exception error = null;
                 var t = new Thread(() =>
                 {
-                    using (ThreadScopedLifestyle.BeginScope(Kernel.Container))
+                    try
                     {
-                        var britetecScreen = Kernel.Container.GetInstance<ICipScreen>();
-                        MessageBus.Send(new SignatureCaptured
+                        using (ThreadScopedLifestyle.BeginScope(Kernel.Container))
                         {
-                            Signature = signature
-                        });
-                        MessageBus.Send(new UpdateProgressLabel
-                        {
-                            Text = "Display Signature"
-                        });
-                        britetecScreen.ShowDialog();
+                            var britetecScreen = Kernel.Container.GetInstance<ICipScreen>();
+                            MessageBus.Send(new SignatureCaptured
+                            {
+                                Signature = signature
+                            });
+                            MessageBus.Send(new UpdateProgressLabel
+                            {
+                                Text = "Display Signature"
+                            });
+                            britetecScreen.ShowDialog();
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        error = ex;
                     }
                 })
                 {
@@ -134,6 +142,7 @@ namespace HardwareLibrary
                 t.SetApartmentState(ApartmentState.STA);
                 t.Start();
                 t.Join();
+                if (error != null) throw error;
             }
             catch (Exception ex)
             {
@@ -162,7 +171,6 @@ namespace HardwareLibrary
          */
         public static bool SaveSignatureAsBmp(string signature, string fileName)
         {
-            SelectedPINPad selectedPINPad = DetermineSelectedPinpad(ref signature);
             MessageBus.Send(new LogMessage
             {
                 Text = String.Format("Saving signature as BMP to file: {0}", fileName)
@@ -170,6 +178,7 @@ namespace HardwareLibrary
 
             if (string.IsNullOrWhiteSpace(signature))
                 return false;
+            SelectedPINPad selectedPINPad = DetermineSelectedPinpad(ref signature);
             try
             {
                 fileName = StaticMethods.SanitizePath(fileName);
@@ -262,10 +271,10 @@ namespace HardwareLibrary
         {
             var allpoints = "";
             var nvalue = "";
-            int[] nVar = new int[1000];
+            int[] nVar = new int[Math.Max(1000, signature.Length + 4)];
 
-            x = new int[1000];
-            y = new int[1000];
+            x = new int[Math.Max(1000, signature.Length + 4)];
+            y = new int[Math.Max(1000, signature.Length + 4)];
             int i, j, k, l, m, n, p, q, npos, ypos;
             Int16 z, z2;
 
@@ -393,8 +402,8 @@ namespace HardwareLibrary
                 case SelectedPINPad.Magtek:
                     return MagtekDraw(signature);
                 case SelectedPINPad.TransLink:
-                    using (MemoryStream bitmapStream = new MemoryStream())
                     {
+                        MemoryStream bitmapStream = new MemoryStream(); // left open: the bitmap reads from it for as long as it is used
                         byte[] bytes = Convert.FromBase64String(signature);
                         bitmapStream.Write(bytes, 0, bytes.Length);
                         Bitmap bitmap = new Bitmap(bitmapStream);
@@ -453,7 +462,9 @@ namespace HardwareLibrary
                                 yStart = DefaultPictureBoxHeight - ScaleY(y[i]);
                             }
                         }
-                        graphics.DrawString(approval, new Font(FontFamily.GenericSansSerif, 18), new SolidBrush(Color.Black), 1, 177);
+                        using (var font = new Font(FontFamily.GenericSansSerif, 18))
+                        using (var brush = new SolidBrush(Color.Black))
+                            graphics.DrawString(approval, font, brush, 1, 177);
                         graphics.Save();
                     }
                 }
@@ -494,6 +505,7 @@ namespace HardwareLibrary
                     i += 2;
                 }
             }
+            graphics.Dispose();
             return bitmap;
         }
         #endregion
@@ -635,6 +647,7 @@ namespace HardwareLibrary
                     index += 2;
                 }
             }
+            graphics.Dispose();
 
             return bitmap;
         }
@@ -683,7 +696,7 @@ namespace HardwareLibrary
                     if (line.Count == 1)
                     {
                         Point element = line[0];
-                        Rectangle rectangle = new Rectangle(new Point(element.X, element.Y), new Size(2, 2));
+                        Rectangle rectangle = new Rectangle(new Point((int)(element.X * multiplier), (int)(element.Y * multiplier)), new Size(2, 2));
                         graphics.DrawEllipse(pen, rectangle);
                     }
                     else if (line.Count > 1)
@@ -700,6 +713,7 @@ namespace HardwareLibrary
                     }
                 }
             }
+            graphics.Dispose();
 
             return bitmap;
         }
@@ -761,22 +775,20 @@ namespace HardwareLibrary
             int placeValue = 1;
 
             int byteNumber = 0;
-            if (bitmap.GetPixel(0, row).R == 0)
-                cpByte += (byte)placeValue;
 
             for (int i = 0; i < bitmap.Width; i++)
             {
                 if (i % 8 == 0)
                 {
-                    values[byteNumber] = cpByte;
                     cpByte = 0;
                     placeValue = 128;
-                    byteNumber++;
                 }
                 else
                     placeValue /= 2;
                 if (bitmap.GetPixel(i, row).R == 0)
                     cpByte += (byte)placeValue;
+                if (i % 8 == 7 || i == bitmap.Width - 1)
+                    values[byteNumber++] = cpByte;
             }//end for i
             return values;
         }//end getLine
@@ -819,7 +831,6 @@ namespace HardwareLibrary
 		 ********************************************************************************************/
         public static bool SaveSignatureAsJPG(string signature, string fileName)
         {
-            SelectedPINPad selectedPINPad = DetermineSelectedPinpad(ref signature);
             MessageBus.Send(new LogMessage
             {
                 Text = String.Format("Saving signature as JPG to file: {0}", fileName)
@@ -827,6 +838,7 @@ namespace HardwareLibrary
 
             if (string.IsNullOrWhiteSpace(signature))
                 return false;
+            SelectedPINPad selectedPINPad = DetermineSelectedPinpad(ref signature);
             try
             {
                 fileName = StaticMethods.SanitizePath(fileName);

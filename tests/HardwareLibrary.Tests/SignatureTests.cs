@@ -38,6 +38,7 @@ namespace HardwareLibrary.Tests
 
         [Theory]
         [InlineData("Ingenico", SelectedPINPad.Default)]
+        [InlineData("IngenicoLong", SelectedPINPad.Default)]
         [InlineData("iSC250", SelectedPINPad.Default)]
         [InlineData("RBA", SelectedPINPad.Default)]
         [InlineData("Magtek", SelectedPINPad.Default)]
@@ -67,7 +68,12 @@ namespace HardwareLibrary.Tests
                 using (var saved = new Bitmap(file))
                     Assert.True(Ink(saved) > 20);
             else
-                Assert.True(PclInk(File.ReadAllBytes(file)) > 20);
+                using (Bitmap drawn = Utilities.GetBitmap(Signature("Magtek")))
+                {
+                    var black = new HashSet<Point>(Enumerable.Range(0, drawn.Width * drawn.Height).Select(i => new Point(i % drawn.Width, i / drawn.Width)).Where(p => drawn.GetPixel(p.X, p.Y).R == 0));
+                    Assert.True(black.Count > 20);
+                    Assert.True(black.SetEquals(PclInk(File.ReadAllBytes(file))), "the PCL rows are not the drawn signature");
+                }
         }
 
         [Theory]
@@ -102,15 +108,37 @@ namespace HardwareLibrary.Tests
             Assert.Equal(new[] { Signature("Magtek") }, screen.Shown);
         }
 
+        [Fact]
+        public void ShowSignatureReportsAScreenThatFails()
+        {
+            var ei = Setup.NewEasyIntegrator();
+            var screen = new Screen { Fails = true };
+            Views.Screen = () => screen;
+            Exception shown = null;
+            MessageBus.Receive<ShowException>(screen, m => shown = m.Exception);
+            try
+            {
+                new Utilities(ei).ShowSignature(Signature("Magtek"));
+            }
+            finally
+            {
+                MessageBus.UnRegister<ShowException>(screen);
+            }
+
+            Assert.Contains("no display", shown.Message);
+        }
+
         private sealed class Screen : ICipScreen
         {
             public string Received;
+            public bool Fails;
             public readonly List<string> Shown = new List<string>();
 
             public bool? DialogResult { get { return true; } }
 
             public bool? ShowDialog()
             {
+                if (Fails) throw new InvalidOperationException("no display");
                 Shown.Add(Received);
                 return true;
             }
@@ -128,6 +156,8 @@ namespace HardwareLibrary.Tests
             {
                 case "Ingenico":
                     return IngenicoLegacy(Stroke.Concat(second).ToArray());
+                case "IngenicoLong":
+                    return IngenicoLegacy(Enumerable.Range(0, 400).Select(i => new Point(20 + i * 4, 20 + i % 2 * 40)).ToArray());
                 case "iSC250":
                     return "iSC250:" + Base64(IngenicoLegacy(Stroke.Concat(second).ToArray()));
                 case "RBA":
@@ -205,21 +235,23 @@ namespace HardwareLibrary.Tests
         }
 
         /// <summary>
-        /// The set bits of the raster rows (ESC*b{n}W then n bytes) of a PCL file.
+        /// The pixels set in the raster rows (ESC*b{n}W then n bytes, the leftmost pixel the high bit) of a PCL file.
         /// </summary>
-        private static int PclInk(byte[] pcl)
+        private static List<Point> PclInk(byte[] pcl)
         {
             string text = Encoding.GetEncoding(28591).GetString(pcl);
             Assert.StartsWith("\u001b*r0F", text);
-            int bits = 0;
-            for (int at = text.IndexOf("\u001b*b"); at >= 0; at = text.IndexOf("\u001b*b", at))
+            var set = new List<Point>();
+            int row = 0;
+            for (int at = text.IndexOf("\u001b*b"); at >= 0; at = text.IndexOf("\u001b*b", at), row++)
             {
                 int w = text.IndexOf('W', at);
                 int count = int.Parse(text.Substring(at + 3, w - at - 3));
-                bits += pcl.Skip(w + 1).Take(count).Sum(b => Convert.ToString(b, 2).Count(c => c == '1'));
+                for (int x = 0; x < count * 8; x++)
+                    if ((pcl[w + 1 + x / 8] & (0x80 >> (x % 8))) != 0) set.Add(new Point(x, row));
                 at = w + 1 + count;
             }
-            return bits;
+            return set;
         }
     }
 }
