@@ -11,15 +11,16 @@ namespace HardwareLibrary.Tests
         private const string Track2 = ";411111******1111=2812?";
 
         [Theory]
-        [InlineData("80")]
-        [InlineData("84")]
-        public void EnhancedSwipeIsParsedIntoTheFields(string encodeType)
+        [InlineData("80", 0)]
+        [InlineData("84", 0)]
+        [InlineData("84", 40)]
+        public void EnhancedSwipeIsParsedIntoTheFields(string encodeType, int track3Length)
         {
             var ei = Setup.NewEasyIntegrator();
             bool sendGiftAsIs = false;
             string error = null;
 
-            Assert.True(new IDTechEncryptionFormat().parseEncryptedSwipe(ei, ref sendGiftAsIs, Swipe(encodeType), ref error));
+            Assert.True(new IDTechEncryptionFormat().parseEncryptedSwipe(ei, ref sendGiftAsIs, Swipe(encodeType, track3Length: track3Length), ref error));
 
             Assert.False(sendGiftAsIs);
             Assert.True(ei.TransFields.isSwipe);
@@ -72,13 +73,13 @@ namespace HardwareLibrary.Tests
         /// <summary>
         /// An IDTech enhanced-format swipe: STX, the data length (low byte first), the card encode type, the track
         /// status, the three track lengths, which tracks have a clear mask and which encrypted data, the masks,
-        /// the encrypted tracks (each padded to 8 bytes) and the KSN in hex, then LRC and checksum of the data and ETX.
+        /// the encrypted tracks (each padded to 8 bytes; track 3 has no mask) and the KSN in hex, then LRC and checksum of the data and ETX.
         /// </summary>
-        private static string Swipe(string encodeType, int lrcDelta = 0, int checkSumDelta = 0, int lengthDelta = 0, string track1 = Track1)
+        private static string Swipe(string encodeType, int lrcDelta = 0, int checkSumDelta = 0, int lengthDelta = 0, string track1 = Track1, int track3Length = 0)
         {
             int mask = track1.Length > 0 ? 3 : 2;
-            string data = encodeType + "3F" + Hex(track1.Length) + Hex(Track2.Length) + "00" + Hex(mask) + Hex(0x80 | mask) + track1 + Track2 +
-                          new string('A', Padded(track1.Length)) + new string('B', Padded(Track2.Length)) + "62994900000000000001";
+            string data = encodeType + "3F" + Hex(track1.Length) + Hex(Track2.Length) + Hex(track3Length) + Hex(mask) + Hex(0x80 | mask | (track3Length > 0 ? 4 : 0)) + track1 + Track2 +
+                          new string('A', Padded(track1.Length)) + new string('B', Padded(Track2.Length)) + new string('C', Padded(track3Length)) + "62994900000000000001";
             byte lrc = 0, checkSum = 0;
             foreach (byte b in Encoding.ASCII.GetBytes(data))
             {

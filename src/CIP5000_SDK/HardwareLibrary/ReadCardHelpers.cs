@@ -50,8 +50,7 @@ namespace HardwareLibrary
 
                     case 1: {
                             byte t2Length = IDTechHelper.getByte(_swipe, 12);
-                            byte t3Length = IDTechHelper.getByte(_swipe, 14);
-                            return (t2Length + t3Length);
+                            return t2Length;
                     }
                     case 2: {
                             byte t3Length = IDTechHelper.getByte(_swipe, 14);
@@ -139,7 +138,7 @@ namespace HardwareLibrary
                 if ( !IsEncryptedDataPresent ) 
                     return 0;
                 
-                int dataLength = (byte) (TrackLength * 2);
+                int dataLength = TrackLength * 2;
 
                 int remainder = dataLength % 16;
 

@@ -502,7 +502,7 @@ namespace HardwareLibrary
 
                         // and leading track 2 chars
                         trackTwo = temp.Substring(1);
-                        if (trackTwo.StartsWith("B")) trackTwo.Substring(1);
+                        if (trackTwo.StartsWith("B")) trackTwo = trackTwo.Substring(1);
 
 
                         var i = trackTwo.IndexOf(Swipe.T2_END);

@@ -10,6 +10,7 @@ namespace HardwareLibrary
     public class PaxDupChecker : IPaxDupChecker
     {
         private bool _alreadyRan = false;
+        private readonly DateTime _created = DateTime.Now;
 
         public int SessionId
         {
@@ -17,7 +18,7 @@ namespace HardwareLibrary
         }
         public string FilePath
         {           
-            get { return Path.GetFullPath(string.Format("{0}{1}GalriNex{1}Log{1}EIServer{1}PaxTransLog-{2}-{3}.txt", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),Path.DirectorySeparatorChar, DateTime.Now.ToString("MM-dd-yyyy"), SessionId)); }
+            get { return Path.GetFullPath(string.Format("{0}{1}GalriNex{1}Log{1}EIServer{1}PaxTransLog-{2}-{3}.txt", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),Path.DirectorySeparatorChar, _created.ToString("MM-dd-yyyy"), SessionId)); }
         }
         public string DeviceSerialNumber { get; set; }
         public int DeviceTransactionId { get; set; }

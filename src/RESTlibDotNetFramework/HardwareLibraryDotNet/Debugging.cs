@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace HardwareLibrary
 {
@@ -10,15 +11,16 @@ namespace HardwareLibrary
         public const Int16 FORMAT_MESSAGE_FROM_SYSTEM = 0x1000;
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         // copy system error messages from DLL into character buffer
-        public static extern Int32 FormatMessage(Int32 dwFlags, ref Int64 lpSource, Int32 dwMessageId, Int32 dwLanguageZId, string lpBuffer, Int32 nSize, Int32 Arguments);
+        public static extern Int32 FormatMessage(Int32 dwFlags, ref Int64 lpSource, Int32 dwMessageId, Int32 dwLanguageZId, StringBuilder lpBuffer, Int32 nSize, Int32 Arguments);
         public String ResultOfAPICall(string functionName)
         {
-            String cBuf = new String(Convert.ToChar(0x0), 0x81);
+            StringBuilder buffer = new StringBuilder(0x81);
             // get the latest windows error
             Int32 MessageID = Marshal.GetLastWin32Error();
             Int64 Zero = 0;
 
-            Int32 x = FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM, ref Zero, MessageID, 0, cBuf, 128, 0);
+            Int32 x = FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM, ref Zero, MessageID, 0, buffer, 128, 0);
+            String cBuf = buffer.ToString();
             // get rid of any ending cr lf
             if (x > 2)
             {

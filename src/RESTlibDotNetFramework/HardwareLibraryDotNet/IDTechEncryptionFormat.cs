@@ -54,6 +54,8 @@ namespace HardwareLibrary
                 if (ei.TransFields.isSwipe)
                     return false;
 
+                if (String.IsNullOrWhiteSpace(s)) throw exBlankSwipe;
+
                 setSwipe(ref sendGiftAsIs, s);
                 if (sendGiftAsIs)
                     return true;
@@ -67,8 +69,6 @@ namespace HardwareLibrary
                     return true;
 
                 ei.TransFields.isSwipe              = false;
-
-                if (String.IsNullOrWhiteSpace(s)) throw exBlankSwipe;
 
                 if (!HasNoMask)
                 {

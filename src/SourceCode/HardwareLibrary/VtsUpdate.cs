@@ -138,13 +138,14 @@ public class VtsUpdate
                 XmlDocument rdoc = new();
                 rdoc.InnerXml = result;
                 var response = StaticMethods.GetElement(rdoc.DocumentElement, "Document");
-                if (response != null)
+                var xmlError = StaticMethods.GetElement(response, "errormsg", false);
+                if (response != null && xmlError == null)
                 {
                     _ = updateFile(ei);
+                    VtsList.Remove(vtsstring);
                     return;
                 }
 
-                var xmlError = StaticMethods.GetElement(response, "errormsg");
                 if (xmlError != null)
                     throw new Exception(xmlError.GetAttribute("Result"));
             }
@@ -163,7 +164,7 @@ public class VtsUpdate
         }
 
         ei.Log.log("Send All Vts");
-        foreach (string item in VtsList)
+        foreach (string item in VtsList.ToArray())
         {
             sendVts(item, ei);
         }

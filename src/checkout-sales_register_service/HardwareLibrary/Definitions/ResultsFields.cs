@@ -1140,6 +1140,7 @@ namespace HardwareLibrary
                 return true;
             }
 
+            this.ResultStatus = false;
             this.ResultMessage = "Invalid ServerID";
             return false;
         }
