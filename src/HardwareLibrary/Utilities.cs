@@ -26,7 +26,6 @@ namespace HardwareLibrary
         private readonly IEasyIntegrator _easyIntegrator;
         private static bool _requestAgain = true;
         private static bool _showDialog = true;
-        private static int _signatureReduction = 60;
         private static int m_SignatureReduction = 60;
         private static bool _signatureCanceled = false;
 
@@ -271,10 +270,11 @@ namespace HardwareLibrary
         {
             var allpoints = "";
             var nvalue = "";
-            int[] nVar = new int[Math.Max(1000, signature.Length + 4)];
+            int size = Math.Max(1000, signature.Length + 4);
+            int[] nVar = new int[size];
 
-            x = new int[Math.Max(1000, signature.Length + 4)];
-            y = new int[Math.Max(1000, signature.Length + 4)];
+            x = new int[size];
+            y = new int[size];
             int i, j, k, l, m, n, p, q, npos, ypos;
             Int16 z, z2;
 
