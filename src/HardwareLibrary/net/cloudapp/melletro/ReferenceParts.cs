@@ -1,4 +1,4 @@
-// The parts of the generated ComputerSoap client (Reference.cs) that the generator writes beside it.
+// The base types, event handlers and event arguments of the generated ComputerSoap client (Reference.cs).
 namespace HardwareLibrary.net.cloudapp.melletro
 {
     using System.ComponentModel;
