@@ -526,9 +526,7 @@ namespace HardwareLibrary {
 
                 easyIntegrator.ResultsFields.TransactionType = transType;
 
-                bool res = (_response.ResultCode.Equals("A"));
-
-                return res;
+                return _response.ResultCode.Equals("A");
             }
             finally {
             }
@@ -1085,8 +1083,7 @@ namespace HardwareLibrary {
                 ServicePointManager.CheckCertificateRevocationList = true;
                 sendRequest.ContentType = "application/x-www-form-urlencoded";
                 sendRequest.Timeout = 20000;
-                string postData = xml;
-                byte[] data = Encoding.ASCII.GetBytes(postData);
+                byte[] data = Encoding.ASCII.GetBytes(xml);
                 sendRequest.Credentials = CredentialCache.DefaultCredentials;
                 using (Stream writeData = sendRequest.GetRequestStream()) {
                     writeData.Write(data, 0, data.Length);
@@ -1262,17 +1259,17 @@ namespace HardwareLibrary {
         }
 
         private void populateResults(TransactionResponse response) {
-            bool isResponseAproved = easyIntegrator.ResultsFields.ResultStatus = response.ResultCode.Equals("A");
+            bool isResponseApproved = easyIntegrator.ResultsFields.ResultStatus = response.ResultCode.Equals("A");
 
-            decimal dectAuthAmount = Convert.ToDecimal(response.AuthAmount);
+            decimal authAmount = Convert.ToDecimal(response.AuthAmount);
             easyIntegrator.ResultsFields.AmountProcessed =
-                (isResponseAproved) && (dectAuthAmount == 0M)
+                (isResponseApproved) && (authAmount == 0M)
                     ? easyIntegrator.TransFields.AmountTotal
                     : Convert.ToDecimal(response.AuthAmount);
 
-            easyIntegrator.ResultsFields.ResultStatus = isResponseAproved;
+            easyIntegrator.ResultsFields.ResultStatus = isResponseApproved;
             easyIntegrator.ResultsFields.LocationID = easyIntegrator.ConfigFields.LocationId;
-            if (isResponseAproved) {
+            if (isResponseApproved) {
                 if ((easyIntegrator.TransFields.TransType.Equals("CreditForce") ||
                      easyIntegrator.TransFields.TransType.Equals("CreditAddTip")) &&
                     string.IsNullOrWhiteSpace(response.AuthCode))
@@ -1428,10 +1425,10 @@ namespace HardwareLibrary {
                         easyIntegrator.ResultsFields.UniqueTransID = uniqueTransRef;
 
                         TransactionObject transObj = client.getTransaction(_token, uniqueTransRef);
-                        var isCreadit = (transObj.TransactionType.ToLower().Equals("credit"));
+                        var isCredit = (transObj.TransactionType.ToLower().Equals("credit"));
 
 
-                        res = VoidTransaction(!isCreadit);
+                        res = VoidTransaction(!isCredit);
 
                         if (!res) {
                             easyIntegrator.Log.log("Void:Release failed through USAePay. Attempting to Void without release.", Verbosity.Error);
@@ -1758,9 +1755,7 @@ namespace HardwareLibrary {
                 easyIntegrator.ResultsFields.AccountEntryMethod = "Token";
                 easyIntegrator.ResultsFields.TransactionType = transType;
 
-                bool res = (_response.ResultCode.Equals("A"));
-
-                return res;
+                return _response.ResultCode.Equals("A");
             } catch (Exception ex) {
                 easyIntegrator.Log.log(String.Format("Exception in Customer.TokenTransaction : {0}", ex.Message), Verbosity.Error);
                 easyIntegrator.ResultsFields.ResultMessage = "Error. Unable to complete transaction.";
