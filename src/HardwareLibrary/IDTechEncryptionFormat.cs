@@ -226,9 +226,9 @@ namespace HardwareLibrary
                     ss0                    += swipe.Substring(20 + lenmask);
                 }
                 string ss                   = ss0.Substring(6, ss0.Length - 6 - 6);
-                string ss1orig              = swipe.Substring(6, swipe.Length - 6 - 6);
-                byte cs                     = IDTechHelper.calculateCheckSum(ss1orig);
-                byte lrc                    = IDTechHelper.calculateLRC(System.Text.Encoding.ASCII.GetBytes(ss1orig));
+                string swipeBody            = swipe.Substring(6, swipe.Length - 6 - 6);
+                byte cs                     = IDTechHelper.calculateCheckSum(swipeBody);
+                byte lrc                    = IDTechHelper.calculateLRC(System.Text.Encoding.ASCII.GetBytes(swipeBody));
                 if (lrc != Lrc)
                 {
                     validationError         = "Invalid LRC. ";
@@ -345,12 +345,10 @@ namespace HardwareLibrary
             }
         } }
         private bool isKeyedIn { get {
-            bool b = CodeType == (byte)ContactlessStatus.CONTACTLESS_KEYED_CLEARDATA || 
-                     CodeType == (byte)ContactlessStatus.CONTACTLESS_KEYED_ENCRYPTEDDATA;
-            return b; } }
+            return CodeType == (byte)ContactlessStatus.CONTACTLESS_KEYED_CLEARDATA || 
+                   CodeType == (byte)ContactlessStatus.CONTACTLESS_KEYED_ENCRYPTEDDATA; } }
         private bool HasNoMask { get {
-            bool b = CodeType == (byte)ContactlessStatus.CONTACTLESS_KEYED_CLEARDATA;
-            return b; } }
+            return CodeType == (byte)ContactlessStatus.CONTACTLESS_KEYED_CLEARDATA; } }
         private bool isSessionIDPresent() { byte b = IDTechHelper.getByte(swipe, 18); return IDTechHelper.isOn(b, 6); }
         private bool isKsnPresent() { byte b = IDTechHelper.getByte(swipe, 18); return IDTechHelper.isOn(b, 7); }
 

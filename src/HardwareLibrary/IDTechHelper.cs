@@ -23,8 +23,7 @@ namespace HardwareLibrary
         }
         internal static int getFromHex(string hex)
         {
-            int b = int.Parse(hex, NumberStyles.HexNumber);
-            return b;
+            return int.Parse(hex, NumberStyles.HexNumber);
         }
         internal static byte lrc(string s)
         {
@@ -76,8 +75,8 @@ namespace HardwareLibrary
             string Hex = string.Empty;
             foreach (char t in asciistring)
             {
-                int Tmp = t;
-                Hex += string.Format("{0:x2}", Convert.ToByte(Tmp.ToString()));
+                int charCode = t;
+                Hex += string.Format("{0:x2}", Convert.ToByte(charCode.ToString()));
             }
             return Hex;
         }

@@ -146,8 +146,7 @@ namespace HardwareLibrary
                     return dataLength; //no padding
 
                 // pad up to the next full 16-character block
-                int totalNumberOfBlocksised = dataLength + ( 16 - remainder);
-                return totalNumberOfBlocksised;
+                return dataLength + ( 16 - remainder);
             }
         }
 

@@ -554,9 +554,9 @@ namespace HardwareLibrary
                         return;
                     }
 
-                    var pbn = trackOne.Substring(start_m + 1);
+                    var cardholderName = trackOne.Substring(start_m + 1);
 
-                    start_m = pbn.IndexOf("^");
+                    start_m = cardholderName.IndexOf("^");
                     if (start_m < 0)
                     {
                         AccountData = "";
@@ -564,14 +564,14 @@ namespace HardwareLibrary
                         return;
                     }
 
-                    pbn = pbn.Substring(0, start_m);
-                    pbn = pbn.Trim();
+                    cardholderName = cardholderName.Substring(0, start_m);
+                    cardholderName = cardholderName.Trim();
 
                     // check of name field has / in it.
-                    var slashindex = pbn.IndexOf("/");
-                    if (slashindex > 0) pbn = pbn.Substring(slashindex + 1) + " " + pbn.Substring(0, slashindex);
+                    var slashindex = cardholderName.IndexOf("/");
+                    if (slashindex > 0) cardholderName = cardholderName.Substring(slashindex + 1) + " " + cardholderName.Substring(0, slashindex);
 
-                    _easyIntegrator.ResultsFields.BillingName = pbn;
+                    _easyIntegrator.ResultsFields.BillingName = cardholderName;
                 }
                 else
                 {
