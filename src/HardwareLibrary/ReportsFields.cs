@@ -90,9 +90,7 @@ namespace HardwareLibrary
 				return _easyIntegrator.Customer.customReport(true);
 		  else
 		  {
-				bool isStatusOK = ReportOpenBatch();
-
-				return isStatusOK;
+				return ReportOpenBatch();
 		  }
 		}
 		public bool ReportOpenBatchToFile(string fileName)

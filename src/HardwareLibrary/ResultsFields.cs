@@ -236,7 +236,7 @@ namespace HardwareLibrary
         private const string EMVOfflineDataField = "EMVOfflineData";
         private const string AMOUNT_TIPPED = "AmountTipped";
         private const string DateFormat = "MM-dd-yy hh:mm:ss tt";
-        private const string Tab = " - ";
+        private const string Separator = " - ";
 
         #endregion
 
@@ -294,8 +294,7 @@ namespace HardwareLibrary
         {
             get
             {
-                string RM = this.m_ResultMessage.Replace(System.Environment.NewLine, Tab);
-                return RM;
+                return this.m_ResultMessage.Replace(System.Environment.NewLine, Separator);
             }
 
             set
@@ -799,7 +798,7 @@ namespace HardwareLibrary
                 try
                 {
                     Assembly registerAssembly = Assembly.LoadFrom(filename);
-                    bool iDriver = appData.registerNetAssembly(registerAssembly);
+                    appData.registerNetAssembly(registerAssembly);
                 }
                 catch (BadImageFormatException)
                 {
@@ -1095,7 +1094,7 @@ namespace HardwareLibrary
             this.CVVResponseText = ResultsFields.getCvvResponseText(this.CVVResponseCode);
             this.AmountTipped = StaticMethods.GetDecimalField(elem, AMOUNT_TIPPED);
             this.ApprovalNumberResult = StaticMethods.GetField(elem, APPROVAL_NUMBER);
-            this.BatchNumber = StaticMethods.GetField(elem, BATCH_ID) + Tab + StaticMethods.GetField(elem, BATCH_NUMBER);
+            this.BatchNumber = StaticMethods.GetField(elem, BATCH_ID) + Separator + StaticMethods.GetField(elem, BATCH_NUMBER);
             this.DeviceBatchNumber = "";
             string transaction = StaticMethods.GetTransactiontype(elem, TRANSACTION_CODE);
             if (!(this.TransactionType.Equals("Void") && transaction.Contains("Void")))
