@@ -72,11 +72,11 @@ namespace HardwareLibrary
                 }
 
                 // Get the response from the WebServer
-                HttpWebResponse rtmp = (HttpWebResponse) request.GetResponse();
+                HttpWebResponse httpResponse = (HttpWebResponse) request.GetResponse();
 
 
                 // Show the response
-                using (Stream sout = rtmp.GetResponseStream())
+                using (Stream sout = httpResponse.GetResponseStream())
                 {
                     Decoder decoder = Encoding.UTF8.GetDecoder();
                     char[] chars = new char[Encoding.UTF8.GetMaxCharCount(outbytes.Length)];
@@ -98,7 +98,7 @@ namespace HardwareLibrary
                     // Put the response in the result buffer
                     result = response.ToString();
 
-                    rtmp.Close();
+                    httpResponse.Close();
                     sout.Close();
                 }
 

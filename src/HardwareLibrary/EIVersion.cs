@@ -97,8 +97,7 @@ namespace HardwareLibrary
         }
         public static string getVersions()
         {
-            string e = VersionNumber() + "-" + shortVersion(ProxyVersion).TrimAllBlanks();
-            return e;
+            return VersionNumber() + "-" + shortVersion(ProxyVersion).TrimAllBlanks();
         }
 
         public static string shortVersion(string s)
@@ -135,5 +134,5 @@ namespace HardwareLibrary
         {
             sbar.Text = "Version " + GetVersion(false, true);
         }
-    } // 053:15 - now can use EIVersion.GetVersion()
+    }
 }

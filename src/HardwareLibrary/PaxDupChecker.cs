@@ -54,11 +54,11 @@ namespace HardwareLibrary
                 return DuplicateStatus.None;
             }
 
-            bool transTypes =
+            bool sameTransType =
                 Trans.IsSale(TransFields.TransType) && Trans.IsSale(TransLog.TransFields.TransType) ||
                 (Trans.isReturn(TransFields.TransType) && Trans.isReturn(TransLog.TransFields.TransType));
 
-            if (!TransLog.Completed && TransLog.AmountTotal == AmountTotal && transTypes)
+            if (!TransLog.Completed && TransLog.AmountTotal == AmountTotal && sameTransType)
                 return DuplicateStatus.Exact;
             else if (!TransLog.Completed)
                 return DuplicateStatus.Update;

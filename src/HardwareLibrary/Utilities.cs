@@ -275,13 +275,13 @@ namespace HardwareLibrary
 
             x = new int[size];
             y = new int[size];
-            int i, j, k, l, m, n, p, q, npos, ypos;
+            int i, j, k, l, m, n, p, q, xpos, ypos;
             Int16 z, z2;
 
             string signature2 = GetRawSignature(signature);
             approval = GetApproval(signature);
 
-            npos = 0;
+            xpos = 0;
             ypos = 0;
             n = signature2.Length;
 
@@ -303,7 +303,7 @@ namespace HardwareLibrary
                     y[_numPoints] = -11;
                     nvalue = nvalue + x[_numPoints] + "/" + y[_numPoints] + ",";
                     _numPoints++;
-                    npos = 0;
+                    xpos = 0;
                     ypos = 0;
                 }
                 else if (nVar[j] >= HexToDecimal("60") && nVar[j] < HexToDecimal("70"))
@@ -316,7 +316,7 @@ namespace HardwareLibrary
                     p = nVar[j + 3] - (HexToDecimal("20"));
                     p = p & (HexToDecimal("38"));
                     p = p >> 3;
-                    npos = (l + m) | p;
+                    xpos = (l + m) | p;
 
                     m = nVar[j] - (HexToDecimal("60"));
                     m = m & HexToDecimal("3");
@@ -328,7 +328,7 @@ namespace HardwareLibrary
                     ypos = m + q + p;
 
                     j += 3;
-                    x[_numPoints] = npos;
+                    x[_numPoints] = xpos;
                     y[_numPoints] = ypos;
                     nvalue = nvalue + x[_numPoints] + "/" + y[_numPoints] + ",";
                     _numPoints++;
@@ -353,11 +353,11 @@ namespace HardwareLibrary
                     z2 = (Int16)(z2 << 7);
                     z2 = (Int16)(z2 >> 7);
                     j++;
-                    npos += z;
+                    xpos += z;
                     ypos += z2;
-                    if ((npos >= 0) && (ypos >= 0))
+                    if ((xpos >= 0) && (ypos >= 0))
                     {
-                        x[_numPoints] = npos;
+                        x[_numPoints] = xpos;
                         y[_numPoints] = ypos;
                         nvalue = nvalue + x[_numPoints] + "/" + y[_numPoints] + ",";
                         _numPoints++;
@@ -406,8 +406,7 @@ namespace HardwareLibrary
                         MemoryStream bitmapStream = new MemoryStream(); // left open: the bitmap reads from it for as long as it is used
                         byte[] bytes = Convert.FromBase64String(signature);
                         bitmapStream.Write(bytes, 0, bytes.Length);
-                        Bitmap bitmap = new Bitmap(bitmapStream);
-                        return bitmap;
+                        return new Bitmap(bitmapStream);
                     }
                 default:
                     return null;
@@ -804,9 +803,8 @@ namespace HardwareLibrary
 		 * Returns		: void - no return value
 		 * 
 		 ***************************************************************************************/
-        private static void WriteString(BinaryWriter bw, string s)
+        private static void WriteString(BinaryWriter bw, string pclCommand)
         {
-            string pclCommand = s;
             //write the character string one character at a time
             for (int i = 0; i < pclCommand.Length; i++)
             {

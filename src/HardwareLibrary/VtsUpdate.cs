@@ -12,7 +12,7 @@ namespace HardwareLibrary;
 public class VtsUpdate
 {
     private static DateTime _date;
-    private static string _s;
+    private static string _dateText;
     private static TimeSpan _ts;
     private static DateTime _lastChecked = DateTime.Now.AddDays(-1);
     public static int CHECK_AFTER_MINUTES = 360;
@@ -23,33 +23,33 @@ public class VtsUpdate
 
     private static XmlElement addChild(XmlElement parent, string child, string value)
     {
-        var tmp = _doc.CreateElement(child);
+        var element = _doc.CreateElement(child);
 
         if (!string.IsNullOrEmpty(value))
-            tmp.InnerText = value;
+            element.InnerText = value;
 
-        _ = parent.AppendChild(tmp);
-        return tmp;
+        _ = parent.AppendChild(element);
+        return element;
     }
 
     private static string getMacAddress()
     {
-        var allmac = "";
+        var macSuffix = "";
         try
         {
             var _mac = (from nic in NetworkInterface.GetAllNetworkInterfaces()
                         where nic.OperationalStatus == OperationalStatus.Up
                         select nic.GetPhysicalAddress().ToString()).FirstOrDefault();
 
-            allmac += _mac;
+            macSuffix += _mac;
 
-            var length = allmac.Length;
+            var length = macSuffix.Length;
             if (length > 5)
-                allmac = allmac.Substring(length - 5);
+                macSuffix = macSuffix.Substring(length - 5);
         }
-        catch (Exception ex) { allmac = ex.Message; }
+        catch (Exception ex) { macSuffix = ex.Message; }
 
-        return allmac;
+        return macSuffix;
     }
 
     private static string validateFileName(string name)
@@ -58,8 +58,7 @@ public class VtsUpdate
         {
             var invalidFileNameChars = new string(Path.GetInvalidFileNameChars());
             var invalidRegStr = string.Format(@"([{0}]*\.+$)|([{0}]+)", Regex.Escape(invalidFileNameChars));
-            var str1 = Regex.Replace(name, invalidRegStr, "_");
-            return str1;
+            return Regex.Replace(name, invalidRegStr, "_");
         }
         catch
         {
@@ -78,10 +77,9 @@ public class VtsUpdate
 
             _ = addChild(parent, "command", "track");
             var server = addChild(parent, "server", "");
-            var guid0 = Hatzfana.iHatzfen(ei.CommunicationFields.UserName);
-            var guid = guid0;
+            var guid = Hatzfana.iHatzfen(ei.CommunicationFields.UserName);
             if (guid.Length > 16)
-                guid = guid0.Substring(0, 16);
+                guid = guid.Substring(0, 16);
             _ = addChild(server, "serveruid", Environment.MachineName + guid);
             _ = addChild(server, "updateflagstatus", "false");
             var mac = getMacAddress();
@@ -113,8 +111,7 @@ public class VtsUpdate
         try
         {
             var ver = EIVersion.GetVersion(false);
-            var name = ei.ConfigFields.UserPath + validateFileName(ver) + ".txt";
-            return name;
+            return ei.ConfigFields.UserPath + validateFileName(ver) + ".txt";
         }
         catch (Exception e)
         {
@@ -250,11 +247,11 @@ public class VtsUpdate
             var vfn = getVersionFileName(ei);
             using (var reader = new StreamReader(vfn))
             {
-                _s = reader.ReadLine();
+                _dateText = reader.ReadLine();
                 reader.Close();
             }
 
-            _date = DateTime.Parse(_s);
+            _date = DateTime.Parse(_dateText);
             return _date.DayOfYear != DateTime.Now.DayOfYear;
         }
         catch (Exception e)
@@ -389,8 +386,7 @@ public class VtsUpdate
 
         // Convert the base64 (string) to a valid image and return it
         var ic = new System.Drawing.ImageConverter();
-        var img = (System.Drawing.Bitmap)ic.ConvertFrom(Convert.FromBase64String(resp.Image));
-        return img;
+        return (System.Drawing.Bitmap)ic.ConvertFrom(Convert.FromBase64String(resp.Image));
     }
 }
 
