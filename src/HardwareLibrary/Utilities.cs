@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading;
 using CipDevice.Interface;
 using CipEiServerWpf.Interfaces;
+using CipEiServerWpf.Interfaces.Utilities;
 using IOC;
 using Messaging;
 using Messaging.Messages;
@@ -110,38 +111,22 @@ namespace HardwareLibrary
         {
             try
             {
-                Exception error = null;
-                var t = new Thread(() =>
+                ThreadGuard.RunSta(() =>
                 {
-                    try
+                    using (ThreadScopedLifestyle.BeginScope(Kernel.Container))
                     {
-                        using (ThreadScopedLifestyle.BeginScope(Kernel.Container))
+                        var britetecScreen = Kernel.Container.GetInstance<ICipScreen>();
+                        MessageBus.Send(new SignatureCaptured
                         {
-                            var britetecScreen = Kernel.Container.GetInstance<ICipScreen>();
-                            MessageBus.Send(new SignatureCaptured
-                            {
-                                Signature = signature
-                            });
-                            MessageBus.Send(new UpdateProgressLabel
-                            {
-                                Text = "Display Signature"
-                            });
-                            britetecScreen.ShowDialog();
-                        }
+                            Signature = signature
+                        });
+                        MessageBus.Send(new UpdateProgressLabel
+                        {
+                            Text = "Display Signature"
+                        });
+                        britetecScreen.ShowDialog();
                     }
-                    catch (Exception ex)
-                    {
-                        error = ex;
-                    }
-                })
-                {
-                    IsBackground = false
-                };
-
-                t.SetApartmentState(ApartmentState.STA);
-                t.Start();
-                t.Join();
-                if (error != null) throw error;
+                });
             }
             catch (Exception ex)
             {
